@@ -425,7 +425,7 @@ namespace ValheimStatsLogger
             }
         }
 
-        public void UpdateTotal(LogActions action, float value, bool useTimeBuffer = false)
+        public void UpdateTotal(LogActions action, float value = 1, bool useTimeBuffer = false)
         {
             InternalUpdate(LogTypes.Total, "", action, value, useTimeBuffer);
         }
@@ -434,7 +434,7 @@ namespace ValheimStatsLogger
         /// Every hit updates five entries: target+level+weapon, target+level, target+weapon, target
         /// alone and weapon alone.
         /// </summary>
-        public void UpdateCombinedSingle(LogActions action, Character target, ItemDrop.ItemData weapon, float value, bool useTimeBuffer = false)
+        public void UpdateCombinedSingle(LogActions action, Character target, ItemDrop.ItemData weapon, float value = 1, bool useTimeBuffer = false)
         {
             string name;
             string targetString = target != null ? target.m_name : StringDetailsMisc.Unknown.ToString();
@@ -457,7 +457,7 @@ namespace ValheimStatsLogger
             InternalUpdateSingle(action, name, value, useTimeBuffer);
         }
 
-        public void UpdateCombinedSingle(LogActions action, object target, ItemDrop.ItemData weapon, float value, bool useTimeBuffer = false)
+        public void UpdateCombinedSingle(LogActions action, object target, ItemDrop.ItemData weapon, float value = 1, bool useTimeBuffer = false)
         {
             string name;
             string targetString;
@@ -635,7 +635,7 @@ namespace ValheimStatsLogger
             // announces, 4500 to 4900 does not.
             if (oldAmount > K)
             {
-                while (oldAmount > K / 10)
+                while (oldAmount > K)
                 {
                     K *= 10;
                 }

@@ -72,10 +72,10 @@ namespace ValheimStatsLogger
                     }
             }
 
-            // LastCleanup is never refreshed here, so once the interval has passed this scan runs
-            // every frame.
             if (LocalHitCollector.LastCleanup < System.DateTime.Now.AddSeconds(-LocalHitCollector.IntervalSeconds))
             {
+                LocalHitCollector.LastCleanup = System.DateTime.Now;
+
                 if (LocalHitCollector.Hits.Count > 0)
                     foreach (LocalHitCollector.LocalHit remHit in LocalHitCollector.Hits.Where(item => item.Time < System.DateTime.Now.AddSeconds(-item.TTL)).ToList())
                     {
