@@ -57,7 +57,7 @@ public class Character : MonoBehaviour
     {
     }
 
-    protected virtual void OnDeath()
+    public virtual void OnDeath()
     {
         gameObject.SetActive(false);
     }
@@ -205,7 +205,7 @@ public class Player : Humanoid
         }
     }
 
-    protected override void OnDeath()
+    public override void OnDeath()
     {
         Game.instance.GetPlayerProfile().m_playerStats.m_deaths++;
     }

@@ -91,8 +91,10 @@ public class CombatTests
             Assert.True(File.Exists(file));
         }
         LocalPlayer.m_health = 100f;
-        Assert.Equal(died.Select(before => before + 1), causes.Select(cause => Stat(cause + " Deaths")));
-        Assert.Equal(deaths + 5, Stat("Total Deaths"));
+        // A death with no hit since the last one is Unknown too.
+        LocalPlayer.OnDeath();
+        Assert.Equal(died.Select((before, i) => before + (i == 4 ? 2 : 1)), causes.Select(cause => Stat(cause + " Deaths")));
+        Assert.Equal(deaths + 6, Stat("Total Deaths"));
     }
 
     [Fact]
