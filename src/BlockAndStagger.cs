@@ -84,9 +84,9 @@ namespace ValheimStatsLogger
                 }
 
                 ItemDrop.ItemData weapon = null;
-                // Exact type comparison: subclasses of Humanoid, including players, give a null
-                // weapon here.
-                if (attacker.GetType() == typeof(Humanoid))
+                // Exact type comparison: subclasses of Humanoid, including players, and a hit with
+                // no attacker give a null weapon here.
+                if (attacker != null && attacker.GetType() == typeof(Humanoid))
                 {
                     weapon = ((Humanoid)attacker).GetCurrentWeapon();
                 }

@@ -75,7 +75,7 @@ namespace ValheimStatsLogger
                     ItemDrop.ItemData weapon = null;
                     if (typeof(TypeOfObject) == typeof(Humanoid))
                     {
-                        weapon = (target as Humanoid).GetCurrentWeapon();
+                        weapon = (target as Humanoid)?.GetCurrentWeapon();
                     }
                     // Replaced on every hit so that PlayerOnDeath sees the latest attacker and
                     // weapon.

@@ -95,8 +95,8 @@ namespace ValheimStatsLogger {
 		[HarmonyPrefix, HarmonyPatch(typeof(ZDOMan), "HandleDestroyedZDO")]
 		private static void Destroyed(ZDOID uid) {
 			if (Hits.Count > 0) {
-				// Matches on the id part of the ZDOID only.
-				LocalHit hit = Hits.Find(item => item.UID.id == uid.id);
+				// Matches the whole ZDOID: the id counter alone repeats across peers.
+				LocalHit hit = Hits.Find(item => item.UID.Equals(uid));
 				if (hit != null) {
 					if (hit.HitRegistered) {
 						DebugLogger.Log($"[LocalHitCollector] ZDO DESTROYED: {hit.Type}");

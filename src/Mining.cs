@@ -18,9 +18,8 @@ namespace ValheimStatsLogger {
 
 		[HarmonyPostfix, HarmonyPatch(typeof(MineRock), "RPC_Hit")]
 		private static void TestMine(ref MineRock __instance, HitData hit) {
-			// Logs every MineRock hit; GetAttacker is dereferenced, so a hit without an attacker
-			// would throw here.
-			DebugLogger.Log($"MineRock {__instance.m_name} {hit.GetAttacker().m_name} {hit.GetTotalDamage()}");
+			// Logs every MineRock hit; a hit without an attacker logs no attacker name.
+			DebugLogger.Log($"MineRock {__instance.m_name} {hit.GetAttacker()?.m_name} {hit.GetTotalDamage()}");
 		}
 
 		[HarmonyPrefix, HarmonyPatch(typeof(MineRock5), "Damage")]

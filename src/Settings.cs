@@ -114,9 +114,8 @@ namespace ValheimStatsLogger
                     {
                         DebugLogger.LogError($"[STATS] Wrong version '{version}'");
                         fs.Close();
-                        // File.Move throws if the target already exists, for instance a second
-                        // file of the same version; nothing here catches that.
-                        File.Move(name, nameV + version);
+                        // A second file of the same version replaces the one moved aside before.
+                        File.Move(name, nameV + version, true);
                         return;
                     }
 
@@ -149,7 +148,7 @@ namespace ValheimStatsLogger
                     if (File.Exists(name) && fs != null)
                     {
                         fs.Close();
-                        File.Move(name, nameFkt);
+                        File.Move(name, nameFkt, true);
                     }
                 }
             }
@@ -192,11 +191,12 @@ namespace ValheimStatsLogger
                 }
             }
 
+            FileStream fs = null;
             try
             {
                 // FileMode.Create truncates the existing file, which is why the backup copy must
                 // come first.
-                FileStream fs = new FileStream(name, FileMode.Create);
+                fs = new FileStream(name, FileMode.Create);
                 BinaryWriter bw = new BinaryWriter(fs);
 
                 bw.Write(StatsInformation.Version);
@@ -205,10 +205,10 @@ namespace ValheimStatsLogger
                 foreach (var entry in StatsInformation.Entries)
                 {
                     bw.Write(entry.Name);
-                    // Times are written with the default ToString and read back with
-                    // DateTime.Parse, so both depend on the current culture.
-                    bw.Write(entry.FirstLogged.ToString());
-                    bw.Write(entry.LastLogged.ToString());
+                    // Times are written in the round-trip format, which DateTime.Parse reads in
+                    // any culture; files written before in the current culture still load.
+                    bw.Write(entry.FirstLogged.ToString("o"));
+                    bw.Write(entry.LastLogged.ToString("o"));
                     bw.Write(entry.Amount);
                 }
                 bw.Flush();
@@ -219,6 +219,7 @@ namespace ValheimStatsLogger
             catch (Exception ex)
             {
                 DebugLogger.LogError("[STATS] " + ex.Message);
+                fs?.Close();
             }
         }
 
@@ -440,11 +441,11 @@ namespace ValheimStatsLogger
             string targetString = target != null ? target.m_name : StringDetailsMisc.Unknown.ToString();
             string weaponString = weapon != null ? weapon.m_shared.m_name : StringDetailsMisc.Unknown.ToString();
 
-            // target is used without a null check here, so a null target throws.
-            name = $"target:{targetString},level:{target.GetLevel()},weapon:{weaponString}";
+            // A null target, such as a blocked hit with no attacker, is counted at level 0.
+            name = $"target:{targetString},level:{(target != null ? target.GetLevel() : 0)},weapon:{weaponString}";
             InternalUpdateSingle(action, name, value, useTimeBuffer);
 
-            name = $"target:{targetString},level:{target.GetLevel()}";
+            name = $"target:{targetString},level:{(target != null ? target.GetLevel() : 0)}";
             InternalUpdateSingle(action, name, value, useTimeBuffer);
 
             name = "target:" + targetString + ",weapon:" + weaponString;

@@ -6,10 +6,11 @@ namespace ValheimStatsLogger
     public static class VagonCheck
     {
         /// <summary>
-        /// Shared by every cart, so with several carts the value reflects whichever one ran
-        /// FixedUpdate last in the frame.
+        /// Shared by every cart; only the cart the local player is or was attached to sets it, so
+        /// other carts' FixedUpdate leaves it alone.
         /// </summary>
         public static bool IsVagoning;
+        private static Vagon AttachedVagon;
 
         [HarmonyPostfix]
         [HarmonyPatch(typeof(Vagon), nameof(Vagon.FixedUpdate))]
@@ -17,7 +18,12 @@ namespace ValheimStatsLogger
         {
             if (Player.m_localPlayer != null)
             {
-                IsVagoning = __instance.IsAttached(Player.m_localPlayer);
+                bool attached = __instance.IsAttached(Player.m_localPlayer);
+                if (attached || AttachedVagon == __instance)
+                {
+                    AttachedVagon = __instance;
+                    IsVagoning = attached;
+                }
             }
             else
             {

@@ -22,14 +22,16 @@ public class ActivityTests
         string[] names = States.Select(state => state + " Time").Concat(new[] { "BlackForest Biome", "Rested StatusEffect", "LastDeath Time", "LastDamageTaken Time", "Total Time" }).ToArray();
         Collider body = LocalPlayer.GetComponent<Collider>() ?? LocalPlayer.gameObject.AddComponent<Collider>();
         Ship ship = Spawn<Ship>("Karve");
-        Vagon cart = Spawn<Vagon>("Cart");
+        Vagon cart = Spawn<Vagon>("Cart"), other = Spawn<Vagon>("Cart");
         StatusEffect rested = new StatusEffect { m_name = "Rested" };
         SetStates(true);
         LocalPlayer.m_currentBiome = Heightmap.Biome.BlackForest;
         LocalPlayer.m_seman.m_statusEffects.Add(rested);
         ship.OnTriggerEnter(body);
         cart.m_attachedTo = LocalPlayer;
+        // Another cart's physics step leaves the pulled cart's state alone.
         cart.FixedUpdate();
+        other.FixedUpdate();
         Game.instance.SavePlayerProfile(false);
         float[] before = names.Select(Stat).ToArray();
 

@@ -95,6 +95,12 @@ public class CombatTests
         LocalPlayer.OnDeath();
         Assert.Equal(died.Select((before, i) => before + (i == 4 ? 2 : 1)), causes.Select(cause => Stat(cause + " Deaths")));
         Assert.Equal(deaths + 6, Stat("Total Deaths"));
+
+        // A creature that is no Humanoid hits with no weapon.
+        Character wolf = Spawn<Character>("Wolf");
+        wolf.m_name = "$enemy_wolf";
+        LocalPlayer.Damage(Hit(wolf, 12f));
+        Assert.Equal(1, Stat("$enemy_wolf (Level 1) with Unknown TakingHits"));
     }
 
     [Fact]
@@ -108,12 +114,15 @@ public class CombatTests
         Assert.Equal(0, Stat("Total Staggers") - staggers);
         LocalPlayer.BlockAttack(Hit(skeleton, 8f), skeleton);
         skeleton.BlockAttack(Hit(LocalPlayer, 4f), LocalPlayer);
+        // A hit with no attacker is blocked as Unknown.
+        LocalPlayer.BlockAttack(Hit(null, 15f), null);
 
         Assert.Equal(2, Stat("$enemy_skeleton (Level 1) with $item_bow Blocks"));
         Assert.Equal(18, Stat("$enemy_skeleton with $item_bow BlockedDamage"));
         Assert.Equal(1, Stat("$item_bow Staggers"));
-        Assert.Equal(blocks + 2, Stat("Total Blocks"));
-        Assert.Equal(blocked + 18, Stat("Total BlockedDamage"));
+        Assert.Equal(1, Stat("Unknown (Level 0) with Unknown Blocks"));
+        Assert.Equal(blocks + 3, Stat("Total Blocks"));
+        Assert.Equal(blocked + 28, Stat("Total BlockedDamage"));
         Assert.Equal(staggers + 1, Stat("Total Staggers"));
     }
 
