@@ -440,12 +440,13 @@ namespace ValheimStatsLogger
             string name;
             string targetString = target != null ? target.m_name : StringDetailsMisc.Unknown.ToString();
             string weaponString = weapon != null ? weapon.m_shared.m_name : StringDetailsMisc.Unknown.ToString();
-
             // A null target, such as a blocked hit with no attacker, is counted at level 0.
-            name = $"target:{targetString},level:{(target != null ? target.GetLevel() : 0)},weapon:{weaponString}";
+            int level = target != null ? target.GetLevel() : 0;
+
+            name = $"target:{targetString},level:{level},weapon:{weaponString}";
             InternalUpdateSingle(action, name, value, useTimeBuffer);
 
-            name = $"target:{targetString},level:{(target != null ? target.GetLevel() : 0)}";
+            name = $"target:{targetString},level:{level}";
             InternalUpdateSingle(action, name, value, useTimeBuffer);
 
             name = "target:" + targetString + ",weapon:" + weaponString;
